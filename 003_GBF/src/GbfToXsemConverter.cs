@@ -1,7 +1,5 @@
 using System;
 using GBF;
-using Scriptura;
-using SOLTATRO.Util;
 
 //define namespace GBF
 namespace GBF

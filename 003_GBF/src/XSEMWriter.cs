@@ -695,6 +695,7 @@ namespace GBF
 						xml.WriteElementString("from", gbfToken.Remove(4, gbfToken.Length - 4));
 						xml.WriteElementString("to", gbfToken.Remove(0, 5));
 					}
+					xml.WriteEndElement(); // </yearRange>
 					gbfToken = gbf.GetToken();
 				} else if (gbfToken == "<HO>") {
 					if (inCopyrightDate) {
@@ -705,7 +706,7 @@ namespace GBF
 					gbfToken = gbf.GetToken();
 					if (inCopyright) {
 						xml.WriteEndElement(); // </copyright>
-						inCopyrightStatement = false;
+						inCopyright = false;
 					}
 				} else if (gbfToken == "<TC>") { // Chapter_Groups - else, how did we get here?
 					do {
@@ -743,8 +744,8 @@ namespace GBF
 			while (!gbf.Eof()) {
 				while (!gbfToken.StartsWith("<SB") && !gbf.Eof()) gbfToken = gbf.GetToken();
 				while (!gbfToken.StartsWith("<SC") && !gbf.Eof()) gbfToken = gbf.GetToken(); // skip chapter info
-				// write <bookDecl> elements
-				if (gbf.iBook > 0 && gbf.iBook < 91) { // skip book number 0
+				// write <bookDecl> elements, once the book's SC was found
+				if (gbfToken.StartsWith("<SC") && gbf.iBook > 0 && gbf.iBook < 91) { // skip book number 0
 					Console.WriteLine("{0}: {1}", gbf.iBook, gbf.sTitle);
 					xml.WriteStartElement("bookDecl");
 					xml.WriteAttributeString("id", gbf.bookValue);
