@@ -167,7 +167,7 @@ namespace GBF
 					xml.WriteString(" ");
 				else if (token == "<RF>")
 					WriteNote();
-				else if (token != endTag)
+				else if (token != endTag && token != "<RB>")
 					Console.WriteLine("Unhandled token {0} at {1}", token, gbf.Reference());
 			} while (!gbf.Eof() && token != endTag);
 			xml.WriteEndElement(); // </title>
@@ -218,9 +218,10 @@ namespace GBF
 				xml.WriteStartElement("title");
 				xml.WriteAttributeString("type", "main");
 				ReadTitle("<Tt>");
+				token = gbf.GetToken();
 			}
 			Console.Write("Reading {0}\r", gbf.bookValue);
-			for (token = gbf.GetToken(); !gbf.Eof() && !token.StartsWith("<SB") && token != "<ZZ>"
+			for (; !gbf.Eof() && !token.StartsWith("<SB") && token != "<ZZ>"
 					&& token != "<BA>" && token != "<BN>"; token = gbf.GetToken())
 			{
 				// Any other tag closes the italic; it is reopened at the next text.
@@ -352,15 +353,15 @@ namespace GBF
 				else if (token == "<Tp>")
 					EndLine();
 			}
-			if (QuoteID != "")
-			{
-				Console.WriteLine("Warning: dangling red at {0}", gbf.Reference());
-				QuoteID = EndMilestone("q", QuoteID);
-			}
 			if (IsItalic)
 			{
 				Console.WriteLine("Warning: dangling italic at {0}", gbf.Reference());
 				EndItalic();
+			}
+			if (QuoteID != "")
+			{
+				Console.WriteLine("Warning: dangling red at {0}", gbf.Reference());
+				QuoteID = EndMilestone("q", QuoteID);
 			}
 			EndVerse();
 			ChapterID = EndMilestone("chapter", ChapterID);
