@@ -125,9 +125,9 @@ namespace GBF
 			doc.Load("out.xml");
 			var ns = new XmlNamespaceManager(doc.NameTable);
 			ns.AddNamespace("o", "http://www.bibletechnologies.net/2003/OSIS/namespace");
-			var text0 = doc.SelectSingleNode("/o:osis/o:osisText", ns);
-			Assert.Equal("TB", text0.Attributes["osisIDWork"].Value);
-			Assert.Equal("eng", text0.Attributes["xml:lang"].Value);
+			var osisText = doc.SelectSingleNode("/o:osis/o:osisText", ns);
+			Assert.Equal("TB", osisText.Attributes["osisIDWork"].Value);
+			Assert.Equal("eng", osisText.Attributes["xml:lang"].Value);
 			Assert.Equal("Gen.1.3 Gen.1.4", doc.SelectSingleNode("//o:verse[@sID='Gen.1.3']/@osisID", ns).Value);
 			Assert.Equal("A note.", doc.SelectSingleNode("//o:note[@type='translation'][@osisRef='Gen.1.1']", ns).InnerText);
 			Assert.Equal("was", doc.SelectSingleNode("//o:transChange[@type='added']", ns).InnerText);
