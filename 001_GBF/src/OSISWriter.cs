@@ -62,8 +62,8 @@ namespace GBF
 			}
 		}
 
-		// Closes the open paragraph or line group; an open italic is reopened at the next text.
-		protected void EndLine()
+		// Closes an open italic, to be reopened at the next text.
+		protected void SuspendItalic()
 		{
 			if (IsItalic)
 			{
@@ -71,6 +71,12 @@ namespace GBF
 				IsItalic = false;
 				LatentItalic = true;
 			}
+		}
+
+		// Closes the open paragraph or line group; an open italic is reopened at the next text.
+		protected void EndLine()
+		{
+			SuspendItalic();
 			if (InLine)
 			{
 				xml.WriteEndElement();
@@ -225,23 +231,19 @@ namespace GBF
 					&& token != "<BA>" && token != "<BN>"; token = gbf.GetToken())
 			{
 				// Any other tag closes the italic; it is reopened at the next text.
-				if (IsItalic && token.StartsWith("<") && token != "<Fi>" && !token.StartsWith("<WT"))
-				{
-					xml.WriteEndElement();
-					IsItalic = false;
-					LatentItalic = true;
-				}
+				if (token.StartsWith("<") && token != "<Fi>" && !token.StartsWith("<WT"))
+					SuspendItalic();
 				// Consecutive SV tokens make one verse, written at the first token after them.
 				if (verses != "" && !token.StartsWith("<SV"))
 				{
-					VerseID = EndMilestone("verse", VerseID);
+					EndMilestone("verse", VerseID);
 					VerseID = StartMilestone("verse", verses);
 					verses = "";
 				}
 				if (token.StartsWith("<SC"))
 				{
 					VerseID = EndMilestone("verse", VerseID);
-					ChapterID = EndMilestone("chapter", ChapterID);
+					EndMilestone("chapter", ChapterID);
 					ChapterID = StartMilestone("chapter", gbf.bookValue + "." + gbf.iChapter);
 				}
 				else if (token.StartsWith("<SV"))
