@@ -12,7 +12,7 @@ namespace GBF
 	public class ProgramTests : IDisposable
 	{
 		const string Bible =
-			"<HT>Test Bible\n<HV>TB\n<HB>Holy Bible\n<HL>English\n<HE>eng\n<HW>Test Bible\n<HY>2000\n<HR>1990-1995\n<HO>Test Team\n<HC>Copyright Test Team\n" +
+			"<HT>Test Bible\n<HV>TB\n<HB>Holy Bible\n<HL>English\n<HE>eng\n<HW>Test Bible\n<HY>2000\n<HR>1990-1995\n<HO>Test Team\n<HW>Second Work\n<HO>Second Team\n<HC>Copyright Test Team\n" +
 			"<BI><FB>About<Fb>Intro text.<CM>\n" +
 			"<BO><SB01><TN>Genesis<Tn><TT>First<CM>Book<Tt>\n" +
 			"<SC1><TS>Creation<Ts><SV1>In the beginning <FI>was<Fi> light.<RB><RF>A note.<Rf>\n" +
@@ -20,9 +20,9 @@ namespace GBF
 			"<SB19><TT>Psalms<Tt><SC23><TH>Of David.<Th><SV1><PP>Line one;<CL>line two.<CM>\n" +
 			"<SV2>Line three.<Pp>\n" +
 			"<SB22><TT>Song<Tt><SC1><TS>The Bride<Ts><SV1>Song text.\n" +
-			"<BA><SB42><TT>Tobit<Tt><SC1><SV1>Tobit text.\n" +
+			"<BA><SB42><SC1><SV1>Tobit <FI>text.<SV2>more<Fi> words.\n" +
 			"<BN><SB64><TT>Matthew<Tt><SC5><SV3><FR>Blessed are the poor.<Fr>\n" +
-			"<ZZ>\n";
+			"<ZZ>\nEnd\n";
 		readonly string folder = Directory.CreateTempSubdirectory("gbf").FullName;
 		readonly string oldFolder = Directory.GetCurrentDirectory();
 
@@ -82,6 +82,9 @@ namespace GBF
 			Assert.Contains("Line one;" + Environment.NewLine + "\\q2 line two." + Environment.NewLine + "\\q1", ps);
 			Assert.Contains("\\sp The Bride", File.ReadAllText("22-Song-T.sfm"));
 			Assert.Contains("\\v 3 \\wj Blessed are the poor.\\wj*", File.ReadAllText("40-Matt-T.sfm"));
+			// A book without a title keeps its first chapter, and a verse inside italics closes them
+			Assert.Contains("\\c 1" + Environment.NewLine + "\\v 1 Tobit \\add text.\\add*" + Environment.NewLine + "\\v 2 \\add more\\add* words.",
+				File.ReadAllText("A03-Tob-T.sfm"));
 		}
 
 		[Fact]
@@ -96,6 +99,8 @@ namespace GBF
 			var copyright = header.SelectSingleNode("copyrightStmt/copyright");
 			Assert.Equal("Test Bible|2000|1990|1995|Test Team", string.Join("|", new[] { "work", "copyrightDate/year",
 				"copyrightDate/yearRange/from", "copyrightDate/yearRange/to", "holder" }.Select(p => copyright.SelectSingleNode(p).InnerText)));
+			Assert.Equal(new[] { "Test Team", "Second Team" },
+				header.SelectNodes("copyrightStmt/copyright/holder").Cast<XmlNode>().Select(n => n.InnerText));
 			Assert.Equal("eng", header.SelectSingleNode("langStmt/langDecl/@id").Value);
 			Assert.Equal(new[] { "Gen", "Ps", "Song", "Tob", "Matt" },
 				header.SelectNodes("bookStmt/bookDecl/@id").Cast<XmlNode>().Select(n => n.Value));
@@ -104,6 +109,7 @@ namespace GBF
 			Assert.Equal("About", doc.SelectSingleNode("/scripture/front/div[2]/head").InnerText);
 			Assert.Equal(new[] { "OT", "DC", "NT" }, doc.SelectNodes("/scripture/canon/@id").Cast<XmlNode>().Select(n => n.Value));
 			Assert.NotNull(doc.SelectSingleNode("//book[@value='Gen']//verse[@value='3'][@valueEnd='4']"));
+			Assert.NotNull(doc.SelectSingleNode("//book[@value='Tob']/text/div/chapter[@value='1']"));
 		}
 
 		[Fact]
@@ -120,7 +126,7 @@ namespace GBF
 				Assert.True(between.Success, id[0]);
 				Assert.Equal(id[1], Regex.Replace(Regex.Replace(between.Groups[1].Value, "<note.*?</note>", ""), @"<[^>]*>|\s*\n\s*", "").Trim());
 			}
-			Assert.Equal(7, Regex.Matches(text, "<verse sID=").Count);
+			Assert.Equal(8, Regex.Matches(text, "<verse sID=").Count);
 			var doc = new XmlDocument();
 			doc.Load("out.xml");
 			var ns = new XmlNamespaceManager(doc.NameTable);

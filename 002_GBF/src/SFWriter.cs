@@ -152,10 +152,12 @@ namespace GBF
 			// Skip junk until find start of book
 			token = StartToken;
 			// The caller may pass any token, and everything before the next book start is reported
-			// and dropped. If the stream has no such token, this loop does not end by itself.
+			// and dropped. If the stream ends first, no book is written.
 			while (!token.StartsWith("<SB"))
 			{
 				Console.WriteLine("SKIPPED AT {0}: {1}", gbf.Reference(), token);
+				if (gbf.Eof())
+					return token;
 				token = gbf.GetToken();
 			}
 			
@@ -212,6 +214,7 @@ namespace GBF
 						Console.WriteLine("UNEXPECTED TOKEN IN TITLE AT {0}: {1}", gbf.Reference(), token);					}
 				while ((token != "<Tt>") && (!gbf.Eof()));
 				WriteSFM("p");
+				token = gbf.GetToken();
 			}
 			
 			// Show progress
@@ -219,7 +222,6 @@ namespace GBF
 	
 			// Read text of book, replacing META codes by equivalent Sf constructs
 			
-			token = gbf.GetToken();
 			// The book ends at the next book start, end of file, or one of the terminator tags.
 			// That token is returned so the next call can begin with it.
 			while ((!gbf.Eof()) &&
@@ -230,6 +232,16 @@ namespace GBF
 			{
 				string peek;
 				
+				// Any other tag closes an open italic span before the tag is written. The span
+				// resumes lazily through LatentItalic only when the next plain text arrives, so no
+				// empty span is written around tags.
+				if (IsItalic && token.StartsWith("<") && token != "<Fi>" && !token.StartsWith("<WT"))
+				{										// ignore tags <FI>, <Fi>, and lexicon matches, else italics not supported will be output.
+					IsItalic = false;					// italics aren't supported token is a tag(start with <), not </Fi>, and is not a lexicon.
+					LatentItalic = true;				// This is a temporary(?) fix for the italics occuring in lexicon head words
+					WriteSFM("add*", "", false);
+				}
+
 				if (token == "<CM>")							// Handle paragraph marks.
 				{
 					// A margin tag straight after a paragraph mark is consumed and ignored. Each
@@ -258,15 +270,6 @@ namespace GBF
 					// line break. Hmmmm.
 					NewLine();
 				
-				// Any other tag suspends an open italic span. The span resumes lazily through
-				// LatentItalic only when the next plain text arrives, so no empty span is written
-				// around tags.
-				if (IsItalic && token.StartsWith("<") && token != "<Fi>" && !token.StartsWith("<WT"))
-				{										// ignore tags <FI>, <Fi>, and lexicon matches, else italics not supported will be output.
-					IsItalic = false;					// italics aren't supported token is a tag(start with <), not </Fi>, and is not a lexicon.
-					LatentItalic = true;				// This is a temporary(?) fix for the italics occuring in lexicon head words
-				}
-
 				// Verse markers are deferred until a non-verse token arrives, so consecutive verse
 				// tags merge into one range. For example, verses 3 and 4 become "v 3-4". If a
 				// third verse tag follows, only LastVerse is overwritten.

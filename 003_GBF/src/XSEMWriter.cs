@@ -251,12 +251,13 @@ namespace GBF
 						Console.WriteLine("UNEXPECTED TOKEN IN TITLE AT {0}: {1}", gbf.Reference(), gbfToken);
 				} while (gbfToken != "<Tt>" && !gbf.Eof());
 				xml.WriteEndElement();
+				gbfToken = gbf.GetToken();
 			}
 			xml.WriteStartElement("text");
 			Console.Write("Reading {0}\r", gbf.bookValue);
 			// SB, ZZ, BA and BN end this book, and the token is returned so the caller can choose
 			// the next book or canon.
-			for (gbfToken = gbf.GetToken(); !gbf.Eof() && !gbfToken.StartsWith("<SB") && gbfToken != "<ZZ>"
+			for (; !gbf.Eof() && !gbfToken.StartsWith("<SB") && gbfToken != "<ZZ>"
 					&& gbfToken != "<BA>" && gbfToken != "<BN>"; gbfToken = gbf.GetToken()) {
 				// The verse start is written lazily, at the first token that is not SV, so that a
 				// run of SV tokens becomes one verse element.
