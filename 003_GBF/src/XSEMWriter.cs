@@ -215,7 +215,7 @@ namespace GBF
 			// fnid holds the anchor id from RB until the next RF uses it as its target. A leftover
 			// value means RB ran without an RF.
 			string fnid = "";
-			bool inChapter = false;
+			bool versePending = false;
 			string gbfToken;
 			NoteNumber = 0;
 			headOK = false;
@@ -261,7 +261,7 @@ namespace GBF
 					&& gbfToken != "<BA>" && gbfToken != "<BN>"; gbfToken = gbf.GetToken()) {
 				// The verse start is written lazily, at the first token that is not SV, so that a
 				// run of SV tokens becomes one verse element.
-				if (inChapter && !gbfToken.StartsWith("<SV")) { // write the pending verse marker
+				if (versePending && !gbfToken.StartsWith("<SV")) { // write the pending verse marker
 					// Note numbering starts again at each verse, so anchor ids only need to be
 					// unique within that verse.
 					NoteNumber = 0; // restart note numbering
@@ -277,7 +277,7 @@ namespace GBF
 					xml.WriteEndElement();
 					InVerse = true;
 					v1 = v2 = 0;
-					inChapter = false;
+					versePending = false;
 				}
 				// A tag other than Fi or WT closes the open italic and defers it, so supplied
 				// never wraps structural elements.
@@ -327,7 +327,7 @@ namespace GBF
 						v1 = gbf.iVerse;
 					else
 						v2 = gbf.iVerse;
-					inChapter = true;
+					versePending = true;
 				} else
 				if (!gbfToken.StartsWith("<")) { // text string
 					StartLine();
