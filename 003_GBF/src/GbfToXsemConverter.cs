@@ -54,10 +54,9 @@ namespace GBF
 				return 1;
 			}
 
-			XSEMWriter temp_varGBF;
-			temp_varGBF = new XSEMWriter();
+			XSEMWriter writer = new XSEMWriter();
 			// The converter's result code becomes the process exit code.
-			return temp_varGBF.ConvertBibleFormat(gbfname, xsemname);
+			return writer.ConvertBibleFormat(gbfname, xsemname);
 		}
 	}
 }
