@@ -746,7 +746,7 @@ namespace GBF
 				while (!gbfToken.StartsWith("<SB") && !gbf.Eof()) gbfToken = gbf.GetToken();
 				while (!gbfToken.StartsWith("<SC") && !gbf.Eof()) gbfToken = gbf.GetToken(); // skip chapter info
 				// write <bookDecl> elements, once the book's SC was found
-				if (gbfToken.StartsWith("<SC") && gbf.iBook > 0 && gbf.iBook < 91) { // skip book number 0
+				if (gbfToken.StartsWith("<SC") && gbf.iBook > 0 && gbf.iBook < gbf.BookAbbr.Length) { // skip book number 0
 					Console.WriteLine("{0}: {1}", gbf.iBook, gbf.sTitle);
 					xml.WriteStartElement("bookDecl");
 					xml.WriteAttributeString("id", gbf.bookValue);
