@@ -468,7 +468,7 @@ namespace GBF
 			OutputFile.Close();
 			// The returned token is the one that stopped the loop, and the next ReadBook call
 			// starts from it.
-			return token;															//return string here
+			return token;
 		}
 		
 		

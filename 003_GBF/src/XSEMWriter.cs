@@ -591,7 +591,6 @@ namespace GBF
 		}
 		public int ConvertBibleFormat(string gbfname, string xsemname)
 		{
-			// --- local variable declarations ---
 			InDiv = false;
 			InPoetry = false;
 			InRed = false;
@@ -615,7 +614,6 @@ namespace GBF
 			// bound.
 			QuoteStart = new string[maxQuoteLevel];
 			ParagraphStarted = 0;
-			// --- local variable declarations (end) ---
 			gbf = new GBFReader(gbfname);
 			Console.WriteLine("Reading {0}", gbfname);
 			// This skips to the first header tag or the first B tag, and that token drives the
